@@ -17,6 +17,7 @@ using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Math;
 using AlleLio.LexClient.XiLexAccount;
+using KeyException = AlleLio.Cryptography.KeyException;
 
 namespace AlleLio.LexClient
 {

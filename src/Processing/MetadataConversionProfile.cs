@@ -1,0 +1,7 @@
+namespace AlleLio.Processing
+{
+    public enum MetadataConversionProfile
+    {
+        NoMetadataConversion = 0
+    }
+}
