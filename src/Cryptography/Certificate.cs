@@ -35,7 +35,9 @@ namespace AlleLio.Cryptography
             i_Root = TLVNode.Create(Der);
             if (i_Root.Tag != 0x30 || i_Root.ChildNodes.Count != 3 || !(i_Root.ChildNodes[2] is AsnBitString) || UnsignedCertificate.ChildNodes.Count < 7
                 || UnsignedCertificate.ChildNodes[0].Tag != 0xA0 || SerialNumber == null || this[3].ChildNodes.Count != 2 || !(SubjectPublicKeyInfo.ChildNodes[1] is AsnBitString))
+            {
                 throw new FormatException("Kein X.509-Zertifikat.");
+            }
             this[2] = new X509Name(this[2]);
             this[4] = new X509Name(this[4]);
         }
@@ -82,7 +84,9 @@ namespace AlleLio.Cryptography
             TLVNode Node = this[3].ChildNodes[Index];
             string Text = Encoding.ASCII.GetString(Node.Value);
             if (Node.Tag == 0x17)
+            {
                 Text = (int.Parse(Text.Substring(0, 2)) < 50 ? "20" : "19") + Text;
+            }
             return DateTime.ParseExact(Text, "yyyyMMddHHmmss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
         }
 

@@ -23,11 +23,15 @@ namespace AlleLio.Cryptography
             {
                 // mindestens 8 Füllbytes
                 if (Value.Length > i_Length - 10)
+                {
                     throw new ArgumentException("Wert zu lang für die Blocklänge.");
+                }
                 byte[] Rc = new byte[i_Length];
                 Rc[0] = 0x01;
                 for (int Index = 1; Index < i_Length - Value.Length - 1; Index++)
+                {
                     Rc[Index] = 0xFF;
+                }
                 Value.CopyTo(Rc, i_Length - Value.Length);
                 return Rc;
             }
@@ -45,13 +49,17 @@ namespace AlleLio.Cryptography
             BigInteger Exponent = new BigInteger(RsaPublicKey.ChildNodes[1].Value);
             BigInteger Value = new BigInteger(1, Signature);
             if (Value.CompareTo(Modulus) >= 0)
+            {
                 throw new KeyException("Signatur passt nicht zum Schlüssel.");
+            }
 
             // EM = 0x00 0x01 FF.. 0x00 T; das führende 0x00 fehlt in der vorzeichenlosen Darstellung
             byte[] Block = Value.ModPow(Exponent, Modulus).ToByteArrayUnsigned();
             int Separator = Array.IndexOf(Block, (byte)0);
             if (Block.Length != (Modulus.BitLength + 7) / 8 - 1 || Block[0] != 0x01 || Separator < 9 || Block.Skip(1).Take(Separator - 1).Any(Octet => Octet != 0xFF))
+            {
                 throw new KeyException("Ungültiges PKCS#1-Padding.");
+            }
             return Block.Skip(Separator + 1).ToArray();
         }
     }

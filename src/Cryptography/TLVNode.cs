@@ -28,10 +28,14 @@ namespace AlleLio.Cryptography
             set
             {
                 if (!Constructed)
+                {
                     i_Value = value;
+                }
                 ChildNodes.Clear();
                 for (int Pos = 0; Constructed && Pos < value.Length;)
+                {
                     ChildNodes.Add(Read(value, ref Pos));
+                }
             }
         }
 
@@ -43,7 +47,9 @@ namespace AlleLio.Cryptography
                 List<byte> Rc = new List<byte>();
                 // Langform: 0x80 | Anzahl der Längenbytes
                 for (int Length = Content.Length > 0x7F ? Content.Length : 0; Length > 0; Length >>= 8)
+                {
                     Rc.Insert(0, (byte)Length);
+                }
                 Rc.Insert(0, (byte)(Rc.Count > 0 ? 0x80 | Rc.Count : Content.Length));
                 Rc.Insert(0, Tag);
                 Rc.AddRange(Content);
@@ -58,7 +64,9 @@ namespace AlleLio.Cryptography
             {
                 TLVNode Rc = Read(Der, ref Pos);
                 if (Pos == Der.Length)
+                {
                     return Rc;
+                }
             }
             catch (IndexOutOfRangeException) { } // Daten zu kurz
             throw new FormatException("Ungültige DER-Daten.");
@@ -69,15 +77,21 @@ namespace AlleLio.Cryptography
             byte Tag = Der[Pos++];
             int Length = Der[Pos++];
             if ((Tag & 0x1F) == 0x1F || Length == 0x80 || Length > 0x83)
+            {
                 throw new FormatException("Nicht unterstütztes DER-Element.");
+            }
             if (Length > 0x80)
             {
                 int Count = Length & 0x7F;
                 for (Length = 0; Count > 0; Count--)
+                {
                     Length = Length << 8 | Der[Pos++];
+                }
             }
             if (Length > Der.Length - Pos)
+            {
                 throw new FormatException("DER-Länge überschreitet die Daten.");
+            }
 
             TLVNode Node = Tag switch
             {

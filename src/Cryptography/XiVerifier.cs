@@ -13,7 +13,9 @@ namespace AlleLio.Cryptography
             using (HashAlgorithm Algorithm = Oid == "1.3.14.3.2.26" ? SHA1.Create()
                 : Oid == "2.16.840.1.101.3.4.2.1" ? (HashAlgorithm)SHA256.Create()
                 : throw new KeyException("Hash-Algorithmus nicht unterstützt: " + Oid))
+            {
                 return Algorithm.ComputeHash(Data);
+            }
         }
 
         public static bool VerifyHash(byte[] Data, TLVNode DigestInfo, out byte[] Hash)
@@ -27,7 +29,9 @@ namespace AlleLio.Cryptography
             try
             {
                 if (VerifyHash(Data, TLVNode.Create(RsaProvider.Decrypt(Signature, Signer.SubjectPublicKeyInfo)), out _))
+                {
                     return;
+                }
             }
             catch (Exception E) when (E is KeyException || E is FormatException || E is InvalidCastException || E is ArgumentException) { }
             throw new KeyException("Signatur fehlerhaft.");

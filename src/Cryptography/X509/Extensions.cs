@@ -27,7 +27,9 @@ namespace AlleLio.Cryptography.X509
         public void SetPublicKey(byte[] KeyBlob, KeyIdentitierMethod Method)
         {
             using (SHA1 Sha1 = SHA1.Create())
+            {
                 SetValue(new AsnOctetString(Sha1.ComputeHash(KeyBlob, 1, KeyBlob.Length - 1)));
+            }
         }
     }
 

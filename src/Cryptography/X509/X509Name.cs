@@ -11,7 +11,9 @@ namespace AlleLio.Cryptography.X509
         internal X509Name(TLVNode Parsed)
         {
             foreach (TLVNode Rdn in Parsed.ChildNodes)
+            {
                 ChildNodes.Add(new TLVNode(Rdn.Tag, Rdn.ChildNodes.Select(Attribute => new AttributeTypeAndDistinguishedValue(Attribute.ChildNodes.ToArray())).ToArray()));
+            }
         }
 
         public void AddAttribute(string Oid) =>
