@@ -12,12 +12,7 @@ namespace AlleLio.Cryptography
             X509Certificate2 Certificate = new X509Certificate2(PKCS12Filename, PKCS12Password, Flags | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
             // Unter Mono behält der Speicher nur das Zertifikat: Schlüssel im Container mit dem Fingerabdruck ablegen
-            CspParameters Parameters = new CspParameters { KeyContainerName = Certificate.Thumbprint };
-            if (Location == StoreLocation.LocalMachine)
-            {
-                Parameters.Flags = CspProviderFlags.UseMachineKeyStore;
-            }
-            RSACryptoServiceProvider Key = new RSACryptoServiceProvider(Parameters);
+            RSACryptoServiceProvider Key = new RSACryptoServiceProvider(KeyContainer(Certificate.Thumbprint, Location));
             Key.ImportParameters(((RSA)Certificate.PrivateKey).ExportParameters(true));
             Key.PersistKeyInCsp = true; // erst nach dem Import, sonst speichert Mono einen neu erzeugten Schlüssel
 
@@ -30,6 +25,17 @@ namespace AlleLio.Cryptography
             }
             Store.Add(Certificate);
             Store.Close();
+        }
+
+        // Schlüsselcontainer zum Zertifikat: Name = Fingerabdruck, Maschinenspeicher wie der Zertifikatsspeicher
+        internal static CspParameters KeyContainer(string Thumbprint, StoreLocation Location)
+        {
+            CspParameters Parameters = new CspParameters { KeyContainerName = Thumbprint };
+            if (Location == StoreLocation.LocalMachine)
+            {
+                Parameters.Flags = CspProviderFlags.UseMachineKeyStore;
+            }
+            return Parameters;
         }
     }
 }

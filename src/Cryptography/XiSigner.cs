@@ -59,11 +59,8 @@ namespace AlleLio.Cryptography
             {
                 Store.Close();
             }
-            CspParameters Parameters = new CspParameters { KeyContainerName = Thumbprint, Flags = CspProviderFlags.UseExistingKey };
-            if (i_StoreLocation == StoreLocation.LocalMachine)
-            {
-                Parameters.Flags |= CspProviderFlags.UseMachineKeyStore;
-            }
+            CspParameters Parameters = CertificateStore.KeyContainer(Thumbprint, i_StoreLocation);
+            Parameters.Flags |= CspProviderFlags.UseExistingKey;
             try
             {
                 return new RSACryptoServiceProvider(Parameters);

@@ -88,10 +88,7 @@ namespace AlleLio.LexServer
             {
                 Account Account = null;
                 ValidatedResponseNetworkDataPackage Package = new ValidatedResponseNetworkDataPackage(Request, Id => (Account = FindAccount(Id)).Certificate);
-                if (Account.Status.Revoked)
-                {
-                    throw new AccountCanceledException("Konto " + Account.AccountID + " ist gekündigt.");
-                }
+                NotCanceled(Account);
                 Result = Job(Account, Package.Userdata);
             }
             catch (Exception E)
@@ -180,6 +177,14 @@ namespace AlleLio.LexServer
                 A.Code = null;
                 return A.Status;
             });
+        }
+
+        private static void NotCanceled(Account Account)
+        {
+            if (Account.Status.Revoked)
+            {
+                throw new AccountCanceledException("Konto " + Account.AccountID + " ist gekündigt.");
+            }
         }
 
         private static void NotYetAuthenticated(Account Account)

@@ -11,7 +11,6 @@ using AlleLio.Exceptions;
 using AlleLio.Invoice;
 using AlleLio.LexClient;
 using AlleLio.Lexware;
-using AlleLio.Tix.Exceptions;
 
 namespace AlleLio.LexServer
 {
@@ -50,10 +49,7 @@ namespace AlleLio.LexServer
                     throw new ServiceException("AlleLio.Lexware.NoAccountIDException", "Konto " + AccountID + " unbekannt.");
                 }
                 XiVerifier.VerifySignature(Encoding.UTF8.GetBytes(Service + Xml), Signature, Account.Certificate);
-                if (Account.Status.Revoked)
-                {
-                    throw new AccountCanceledException("Konto " + AccountID + " ist gekündigt.");
-                }
+                NotCanceled(Account);
 
                 switch (Service)
                 {
