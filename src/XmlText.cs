@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
@@ -7,6 +9,14 @@ namespace AlleLio
     /// <summary>XML form of the service's structures (XmlSerializer, no declaration, no namespaces).</summary>
     public static class XmlText
     {
+        private static readonly ConcurrentDictionary<Tuple<Type, string, string>, XmlSerializer> i_Serializers = new ConcurrentDictionary<Tuple<Type, string, string>, XmlSerializer>();
+
+        // Made once per type and root: the framework caches no serializer made with a root, each would be a new assembly
+        public static XmlSerializer Serializer(Type Type, XmlRootAttribute Root)
+        {
+            return i_Serializers.GetOrAdd(Tuple.Create(Type, Root?.ElementName, Root?.Namespace), Key => new XmlSerializer(Type, Root));
+        }
+
         public static string Write(object Value, XmlRootAttribute Root = null)
         {
             StringWriter Writer = new StringWriter();
@@ -14,7 +24,7 @@ namespace AlleLio
             NoNamespaces.Add("", "");
             using (XmlWriter Xml = XmlWriter.Create(Writer, new XmlWriterSettings { OmitXmlDeclaration = true }))
             {
-                new XmlSerializer(Value.GetType(), Root).Serialize(Xml, Value, NoNamespaces);
+                Serializer(Value.GetType(), Root).Serialize(Xml, Value, NoNamespaces);
             }
             return Writer.ToString();
         }

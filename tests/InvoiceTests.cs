@@ -41,6 +41,11 @@ namespace AlleLio.LexClient.Tests
             Assert.Equal("2027", Booking.Version);
             Assert.Equal("Re-4711.pdf", Booking.PDFAttachmentName);
             Assert.Equal("127.0.0.1", Booking.IP);
+
+            // Another send makes no new serializer assembly
+            int Assemblies = AppDomain.CurrentDomain.GetAssemblies().Length;
+            Send(Client);
+            Assert.Equal(Assemblies, AppDomain.CurrentDomain.GetAssemblies().Length);
         }
 
         [Fact]

@@ -110,7 +110,7 @@ namespace AlleLio.LexServer
             {
                 return null;
             }
-            return new XmlSerializer(Type, new XmlRootAttribute(Element.LocalName) { Namespace = Element.NamespaceURI }).Deserialize(new XmlNodeReader(Element));
+            return XmlText.Serializer(Type, new XmlRootAttribute(Element.LocalName) { Namespace = Element.NamespaceURI }).Deserialize(new XmlNodeReader(Element));
         }
 
         // Antwortpaket, mit dem Schlüssel des Dienstes signiert
