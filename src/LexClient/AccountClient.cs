@@ -324,7 +324,7 @@ namespace AlleLio.LexClient
 
             TixCertificate.ValidNotBefore = DateTime.Now;
             TixCertificate.ValidNotAfter = new DateTime(DateTime.Now.Ticks + TimeSpan.FromDays((3 * 365) + (21 * 2 + 1.7)).Ticks);
-            TixCertificate.SerialNumber = new AsnInteger((long)1);
+            TixCertificate.SerialNumber = new AsnInteger(1);
 
             X509Name Subject = new X509Name();
 
@@ -346,8 +346,8 @@ namespace AlleLio.LexClient
             RsaKeyParameters PrivateKeyRsaParam = new RsaKeyParameters(true, RsaN, RsaD);
             RsaKeyParameters PublicKeyRsaParam = new RsaKeyParameters(false, RsaN, RsaE);
 
-            AsnInteger KeyBlobModulus = new AsnInteger((long)0);
-            AsnInteger KeyBlobExp = new AsnInteger((long)0);
+            AsnInteger KeyBlobModulus = new AsnInteger(0);
+            AsnInteger KeyBlobExp = new AsnInteger(0);
 
             KeyBlobModulus.Value = PublicKeyRsaParam.Modulus.ToByteArray();
             KeyBlobExp.Value = PublicKeyRsaParam.Exponent.ToByteArray();
@@ -358,7 +358,7 @@ namespace AlleLio.LexClient
             KeyBlobWithLeadingZero[0] = 0;
             KeyInfo.Binary.CopyTo(KeyBlobWithLeadingZero, 1);
 
-            ((VirtualTLVNode)(TixCertificate.SubjectPublicKeyInfo.ChildNodes[1])).Value = KeyBlobWithLeadingZero;
+            TixCertificate.SubjectPublicKeyInfo.ChildNodes[1].Value = KeyBlobWithLeadingZero;
 
             // Public Key Identifier
             SubjectKeyIdentifierExtension SubjectKeyIdentifierExtension = new SubjectKeyIdentifierExtension();
@@ -381,7 +381,7 @@ namespace AlleLio.LexClient
 
             byte[] Hash = XiVerifier.ComputeHash(TixCertificate.UnsignedCertificate.Binary, DigestInfoSequence);
 
-            ((TLVNode)DigestInfoSequence.ChildNodes[1]).Value = Hash;
+            DigestInfoSequence.ChildNodes[1].Value = Hash;
 
             Pkcs1Padding PaddingFormatter = new Pkcs1Padding(DigestInfoSequence.Binary, 255);
             PaddingFormatter.Value = DigestInfoSequence.Binary;
@@ -558,10 +558,6 @@ namespace AlleLio.LexClient
                 SignedRequestNetworkDataPackage ParameterBlock = new SignedRequestNetworkDataPackage(AccountGetDataRequest, this.Login, i_Pkcs12, false);
 
                 ValidatedResponseNetworkDataPackage ResultBlock = new ValidatedResponseNetworkDataPackage((LexAccountService.AccountGetData(ParameterBlock.SignedData.Binary)));
-
-                ResultBlock.GetType().Assembly.FullName.ToString();
-
-                typeof(AccountGetDataResponse).Assembly.FullName.ToString();
 
                 return (AccountGetDataResponse)(ResultBlock).Userdata;
             }
@@ -992,10 +988,6 @@ namespace AlleLio.LexClient
                 ValidatedResponseNetworkDataPackage ResultBlock = new ValidatedResponseNetworkDataPackage(
                     (LexAccountService.LetterPrice(ParameterBlock.SignedData.Binary)));
 
-                ResultBlock.GetType().Assembly.FullName.ToString();
-
-                typeof(GetNewLetterPriceResponse).Assembly.FullName.ToString();
-
                 return (GetNewLetterPriceResponse)(ResultBlock).Userdata;
             }
             catch (System.Threading.ThreadAbortException E)
@@ -1135,10 +1127,6 @@ namespace AlleLio.LexClient
 
                 ValidatedResponseNetworkDataPackage ResultBlock = new ValidatedResponseNetworkDataPackage(
                     (LexAccountService.ProductVersionExpiration(ParameterBlock.SignedData.Binary)));
-
-                ResultBlock.GetType().Assembly.FullName.ToString();
-
-                typeof(Int64).Assembly.FullName.ToString();
 
                 return new DateTime((Int64)(ResultBlock).Userdata);
             }
